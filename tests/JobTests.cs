@@ -44,7 +44,10 @@ public class JobTests
         {
             using var world = new World();
             world.Connect();
-            world.Run("give Flint 2");
+            world.Run("give Flint 1");
+            world.Run("ap research axe_flint");
+            Assert.Contains("Research axe_flint needs 2 Flint; you have 1.", world.Output);
+            world.Run("give Flint 1");
             world.Run("ap research axe_flint");
             world.FramesUntil("checked: Research: Flint Axe");
             Assert.Contains("stored: valheim_costs_0_1 = \"halved\"", world.Output);
