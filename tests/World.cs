@@ -45,6 +45,8 @@ public sealed class World : IDisposable
             File.WriteAllText(path, multiworld.ToString());
         }
         var server = new ApServer(path, 0);
+        // The server reads its file once, so an edited copy is no longer needed.
+        if (editMultiworld != null) File.Delete(path);
         server.Start();
         return server;
     }
