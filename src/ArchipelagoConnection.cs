@@ -138,7 +138,7 @@ internal static class ArchipelagoConnection
         BossDropsEnabled = false;
         dropChecksResolved = false;
         inbox.ResetSession();
-        faultLogged.Clear();
+        lock (faultLogged) faultLogged.Clear();
         // Migration reruns on the next connection, which may use another slot.
         legacyMigrated = false;
         goalDefeatKey = DefaultGoalDefeatKey;
@@ -293,7 +293,7 @@ internal static class ArchipelagoConnection
     public static void RequeueReceivedItems()
     {
         inbox.ResetSession();
-        faultLogged.Clear();
+        lock (faultLogged) faultLogged.Clear();
         legacyMigrated = false;
         if (session?.Items == null) return;
         MirrorReceived(session.Items);
@@ -312,10 +312,11 @@ internal static class ArchipelagoConnection
             catch (Exception ex)
             {
                 // A failing item is retried on every pump, but its error is logged once per index
-                // until the session resets.
-                if (faultLogged.Add(item.Index))
-                    ValheimRandomizer.Log?.LogError("Granting '" + item.Name +
-                        "' (index " + item.Index + ") threw: " + ex);
+                // until the session resets. The set is locked because a socket callback may clear it.
+                lock (faultLogged)
+                    if (faultLogged.Add(item.Index))
+                        ValheimRandomizer.Log?.LogError("Granting '" + item.Name +
+                            "' (index " + item.Index + ") threw: " + ex);
                 return ValheimApLogic.ReceivedItemOutcome.Retry;
             }
         }, 4, 2);
