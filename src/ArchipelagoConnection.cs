@@ -319,7 +319,7 @@ internal static class ArchipelagoConnection
                             "' (index " + item.Index + ") threw: " + ex);
                 return ValheimApLogic.ReceivedItemOutcome.Retry;
             }
-        }, 4, 2);
+        }, ValheimApLogic.ApBudgets.MaxItemsPerFrame, ValheimApLogic.ApBudgets.MaxMillisecondsPerFrame);
     }
 
     /// <summary>
