@@ -37,7 +37,7 @@ internal static class ArchipelagoConnection
     private static readonly HashSet<int> faultLogged = new HashSet<int>();
     private static readonly TimeSpan SendTimeout = TimeSpan.FromSeconds(8);
     private static bool legacyMigrated;
-    private static readonly HashSet<string> warnedMissingDrops = new HashSet<string>();
+    private static readonly HashSet<string> warnedMissingLocations = new HashSet<string>();
     private static readonly string[] LegacyPrefixes =
     {
         "ap_loc_sent_", "ap_loc_pending_",
@@ -69,7 +69,7 @@ internal static class ArchipelagoConnection
                 throw new Exception(string.Join("; ", failure.Errors ?? Array.Empty<string>()));
             }
             // Missing-location warnings repeat once for each new connection.
-            warnedMissingDrops.Clear();
+            warnedMissingLocations.Clear();
             ResolveDropChecks(result);
             ResolveBossDrops(result);
             ApplyGoal(result);
@@ -86,7 +86,7 @@ internal static class ArchipelagoConnection
             // connected is set.
             PublishResearchCosts();
             MirrorReceived(session.Items);
-            if (successSlotData(result, out var slotData))
+            if (TryGetSlotData(result, out var slotData))
                 ValheimRandomizer.Log?.LogInfo("Slot data keys: " + string.Join(", ", slotData.Keys));
         }
         catch
@@ -421,7 +421,7 @@ internal static class ArchipelagoConnection
         return false;
     }
 
-    private static bool successSlotData(LoginResult result, out Dictionary<string, object> slotData)
+    private static bool TryGetSlotData(LoginResult result, out Dictionary<string, object> slotData)
     {
         slotData = null;
         if (result is not LoginSuccessful success || success.SlotData == null) return false;
@@ -743,22 +743,22 @@ internal static class ArchipelagoConnection
         var dropKeys = new List<string>();
         var bossLocationIds = new List<long>();
         var bossKeys = new List<string>();
-        string[] ids;
+        string[] keys;
         // The key list is copied into an array because the loop removes keys while it walks.
-        try { ids = ZoneSystem.instance.GetGlobalKeys().ToArray(); }
+        try { keys = ZoneSystem.instance.GetGlobalKeys().ToArray(); }
         catch (Exception ex)
         {
             ValheimRandomizer.Log?.LogWarning("Pending location scan failed: " + ex.Message);
             return;
         }
-        foreach (var keyName in ids)
+        foreach (var keyName in keys)
         {
             // Space-keyed bookkeeping could never be resent after reload.
             if (keyName.StartsWith("ap_pending:", StringComparison.Ordinal) ||
                 keyName.StartsWith("ap_sent:", StringComparison.Ordinal))
             {
                 RemoveGlobal(keyName);
-                if (warnedMissingDrops.Add("legacy-spaced-keys"))
+                if (warnedMissingLocations.Add("legacy-spaced-keys"))
                     ValheimRandomizer.Log.LogWarning("Cleared old spaced Archipelago keys. Those checks were not reliable and will not be resent.");
                 continue;
             }
@@ -780,7 +780,7 @@ internal static class ArchipelagoConnection
         if (sendGoal)
             goalId = LookupLocationId(goalLocationName,
                 "Goal location '" + goalLocationName + "' is not in this seed. Sending goal status anyway.");
-        foreach (var keyName in ids)
+        foreach (var keyName in keys)
         {
             var dropPend = Book("drop_pending_");
             if (dropPend == null || !keyName.StartsWith(dropPend, StringComparison.Ordinal)) continue;
@@ -793,7 +793,7 @@ internal static class ArchipelagoConnection
             dropKeys.Add(itemID);
         }
         if (BossDropsEnabled)
-            foreach (var keyName in ids)
+            foreach (var keyName in keys)
             {
                 var bossPend = Book("boss_pending_");
                 if (bossPend == null || !keyName.StartsWith(bossPend, StringComparison.Ordinal)) continue;
@@ -813,9 +813,9 @@ internal static class ArchipelagoConnection
         var researchToMark = researchKeys.ToArray();
         var dropsToMark = dropKeys.ToArray();
         var bossesToMark = bossKeys.ToArray();
-        var researchNames = researchLocationIds.Count;
-        var dropNames = dropLocationIds.Count;
-        var bossNames = bossLocationIds.Count;
+        var researchCount = researchLocationIds.Count;
+        var dropCount = dropLocationIds.Count;
+        var bossCount = bossLocationIds.Count;
         var goalName = goalLocationName;
         var locationIds = researchLocationIds.Concat(dropLocationIds).Concat(bossLocationIds).ToArray();
         var generation = sendGeneration;
@@ -831,19 +831,19 @@ internal static class ArchipelagoConnection
                 SetBook("loc_sent_" + researchToMark[i]);
                 RemoveBook("loc_pending_" + researchToMark[i]);
             }
-            if (researchNames > 0) ValheimRandomizer.Log?.LogInfo("Unlocked " + researchNames + " location(s).");
+            if (researchCount > 0) ValheimRandomizer.Log?.LogInfo("Unlocked " + researchCount + " location(s).");
             for (var i = 0; i < dropsToMark.Length; i++)
             {
                 SetBook("drop_sent_" + dropsToMark[i]);
                 RemoveBook("drop_pending_" + dropsToMark[i]);
             }
-            if (dropNames > 0) ValheimRandomizer.Log?.LogInfo("Unlocked " + dropNames + " drop location(s).");
+            if (dropCount > 0) ValheimRandomizer.Log?.LogInfo("Unlocked " + dropCount + " drop location(s).");
             for (var i = 0; i < bossesToMark.Length; i++)
             {
                 SetBook("boss_sent_" + bossesToMark[i]);
                 RemoveBook("boss_pending_" + bossesToMark[i]);
             }
-            if (bossNames > 0) ValheimRandomizer.Log?.LogInfo("Unlocked " + bossNames + " boss location(s).");
+            if (bossCount > 0) ValheimRandomizer.Log?.LogInfo("Unlocked " + bossCount + " boss location(s).");
             if (sendGoal)
             {
                 SetBook("goal_sent");
@@ -861,7 +861,7 @@ internal static class ArchipelagoConnection
         {
             var id = session.Locations.GetLocationIdFromName("Valheim", locationName);
             if (id > 0) return id;
-            if (warnedMissingDrops.Add(locationName))
+            if (warnedMissingLocations.Add(locationName))
                 ValheimRandomizer.Log.LogWarning(missingWarning ??
                     "Location '" + locationName + "' is not in this seed.");
         }
@@ -1046,14 +1046,14 @@ internal static class ArchipelagoConnection
     {
         if (legacyMigrated) return;
         if (!TrySlot(out var team, out var slot)) return;
-        string[] ids;
-        try { ids = ZoneSystem.instance.GetGlobalKeys().ToArray(); }
+        string[] keys;
+        try { keys = ZoneSystem.instance.GetGlobalKeys().ToArray(); }
         catch (Exception ex)
         {
             ValheimRandomizer.Log?.LogWarning("Archipelago key migration failed: " + ex.Message);
             return;
         }
-        foreach (var key in ids)
+        foreach (var key in keys)
         {
             var suffix = LegacySuffix(key);
             if (suffix == null) continue;
