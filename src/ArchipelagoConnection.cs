@@ -130,7 +130,7 @@ internal static class ArchipelagoConnection
         inflight = null;
         inflightSuccess = null;
         if (pending != null && !pending.IsCompleted)
-            pending.ContinueWith(t => { var fault = t.Exception; },
+            pending.ContinueWith(t => { _ = t.Exception; },
                 TaskContinuationOptions.OnlyOnFaulted);
         // Every value derived from the seed returns to its default, so the next connection reads
         // its own slot data afresh.
@@ -507,9 +507,8 @@ internal static class ArchipelagoConnection
         // "defeated_frozenking_p3" passes, but "Defeated" or "a-b" fails.
         if (string.IsNullOrEmpty(key) || key.Length > 64) return false;
         foreach (var letter in key)
-            if (letter < 'a' || letter > 'z')
-                if (letter < '0' || letter > '9')
-                    if (letter != '_') return false;
+            if ((letter < 'a' || letter > 'z') && (letter < '0' || letter > '9') && letter != '_')
+                return false;
         return true;
     }
 
@@ -809,7 +808,6 @@ internal static class ArchipelagoConnection
         if (researchLocationIds.Count == 0 && dropLocationIds.Count == 0 && bossLocationIds.Count == 0 && !sendGoal) return;
         // Everything the callback needs is copied into locals here. The callback then marks
         // exactly the keys that went out, not keys that were queued after the send started.
-        var captured = target;
         var researchToMark = researchKeys.ToArray();
         var dropsToMark = dropKeys.ToArray();
         var bossesToMark = bossKeys.ToArray();
@@ -852,7 +850,7 @@ internal static class ArchipelagoConnection
             }
         };
         // The send runs on a worker thread so that the server calls never block the game loop.
-        inflight = Task.Run(() => SendPending(captured, locationIds, sendGoal, goalId));
+        inflight = Task.Run(() => SendPending(target, locationIds, sendGoal, goalId));
     }
 
     private static long LookupLocationId(string locationName, string missingWarning = null)
@@ -987,8 +985,8 @@ internal static class ArchipelagoConnection
         slot = 0;
         var info = session != null ? session.ConnectionInfo : null;
         if (!connected || info == null) return false;
-        team = Convert.ToInt32(info.Team, System.Globalization.CultureInfo.InvariantCulture);
-        slot = Convert.ToInt32(info.Slot, System.Globalization.CultureInfo.InvariantCulture);
+        team = info.Team;
+        slot = info.Slot;
         return true;
     }
 
